@@ -228,8 +228,8 @@ namespace ALTANIX
         /// <param name="device"></param>
         private void ProcessTag(NfcDevice device)
         {
-            // The tag stays null after either caught exception, so a failed read also reaches the
-            // null branch below and raises the read error a second time.
+            // The tag stays null after either caught exception, whose handler has raised the read
+            // error once.
             Tag? tag = null;
             try
             {
@@ -264,14 +264,6 @@ namespace ALTANIX
                 // Outside callback mode no event is raised; the tag is only kept here for
                 // IsTagPresent and GetPresentTag.
                 _presentTag = tag;
-            }
-
-            if (tag is null)
-            {
-                if (ApiMode.Callback.Equals(_apiMode))
-                {
-                    OnErrorWhileTagReading?.Invoke(this, new NfcApiEventArgs(device, null));
-                }
             }
         }
 

@@ -78,9 +78,10 @@ public class TagPcsc : Tag
                 throw new DataMisalignedException(
                     "This tag has no type defined. Therefore message size cannot be validated");
             
-            // The size check uses the bare NDEF bytes; the TLV header and terminator added
-            // afterwards take 3 or 5 more bytes.
-            if (tagType.UserDataSize < value.ToByteArray().Length)
+            // The size check counts the TLV header and terminator added afterwards: 3 or 5 more
+            // bytes.
+            var ndefLength = value.ToByteArray().Length;
+            if (tagType.UserDataSize < ndefLength + (ndefLength > TlvShortBoundary ? TlvLongLength : TlvShortLength) + 1)
                 throw new ArgumentOutOfRangeException(value.ToByteArray().Length + " is too big for Tagtype " +
                                                       TagType.ChipName + " with " + TagType.UserDataSize + " Bytes userspace!");
 

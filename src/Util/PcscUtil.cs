@@ -208,9 +208,9 @@ namespace ALTANIX.Util
                 return false;
             }
             var currentPage = startOffsetPage;
-            // Integer division drops any remainder, e.g. 20 bytes with a read size of 16 gives one
-            // block and the last 4 bytes are never read.
-            var blocks = readLengthBytes / device.MaxReadSize();
+            // A remainder takes one more block, e.g. 20 bytes with a read size of 16 give two
+            // blocks, and only the first 4 bytes of the last one are copied.
+            var blocks = (readLengthBytes + device.MaxReadSize() - 1) / device.MaxReadSize();
             // One page is 4 bytes, so a 16-byte read covers 4 pages, and the start page moves by 4
             // for each block.
             var pagesPerBlock = device.MaxReadSize() / 4;
@@ -248,7 +248,7 @@ namespace ALTANIX.Util
 
                         // Data is copied whatever the status word, and an empty response leaves
                         // its part of the buffer unchanged while the method still returns true.
-                        for (var j = 0; j < lastReadLength; j++)
+                        for (var j = 0; j < lastReadLength && i * lastReadLength + j < readLengthBytes; j++)
                         {
                             data[i * lastReadLength + j] = response.GetData()[j];
                         }

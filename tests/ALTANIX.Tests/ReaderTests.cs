@@ -32,4 +32,12 @@ public class ReaderTests : StandIn
 
         Assert.Empty(api.GetReaders());
     }
+
+    [Fact]
+    public void Dispose_ReleasesContext()
+    {
+        var api = new NfcApiPcsc();
+
+        Assert.Null(Record.Exception(api.Dispose));
+    }
 }

@@ -1,4 +1,5 @@
 using ALTANIX.Model;
+using NdefLibrary.Ndef;
 using PCSC;
 using TALNOLIO_SDK_Common.Model;
 using TALNOLIO_SDK_Common.Types;
@@ -36,9 +37,28 @@ public abstract class StandIn : IDisposable
         var memory = new byte[type.Size];
         byte[] uid = [0x04, 0x11, 0x22, 0x88, 0x33, 0x44, 0x55, 0x66];
         uid.CopyTo(memory, 0);
-        new TagPcsc { TagType = type }.CapabilityContainer.CopyTo(memory, 12);
+        byte[] capabilityContainer = [0xE1, 0x10, (byte)(type.NdefDataSize / 8), 0x00];
+        capabilityContainer.CopyTo(memory, 12);
         new NtagConfig().AsByte().CopyTo(memory, type.ConfigDataStartIndex);
         return memory;
+    }
+
+    /// <summary>
+    /// A blank tag whose user memory holds the message as its TLV.
+    /// </summary>
+    protected static byte[] TagWith(NdefMessage message, TagType type)
+    {
+        byte[] memory = BlankTag(type);
+        new TagPcsc { TagType = type, NdefMessage = message }.Payload.CopyTo(memory, type.UserDataStartIndex);
+        return memory;
+    }
+
+    /// <summary>
+    /// A message of one text-like record with the given payload.
+    /// </summary>
+    protected static NdefMessage Message(byte[] payload)
+    {
+        return [new NdefRecord { TypeNameFormat = NdefRecord.TypeNameFormatType.NfcRtd, Type = "T"u8.ToArray(), Payload = payload }];
     }
 
     /// <summary>
