@@ -12,13 +12,10 @@ public enum SCRState
 
 public class CardStatusEventArgs : EventArgs
 {
-    public string ReaderName { get; }
-
     public SCRState State { get; }
 
-    public CardStatusEventArgs(string readerName, SCRState state)
+    public CardStatusEventArgs(SCRState state)
     {
-        ReaderName = readerName;
         State = state;
     }
 }
@@ -89,7 +86,7 @@ public class SCardMonitor
             }
             if (seen is null)
             {
-                Initialized?.Invoke(this, new CardStatusEventArgs(readerName, now.Present ? SCRState.Present : SCRState.Empty));
+                Initialized?.Invoke(this, new CardStatusEventArgs(now.Present ? SCRState.Present : SCRState.Empty));
             }
             else
             {
@@ -98,11 +95,11 @@ public class SCardMonitor
                 StatusChanged?.Invoke(this, new StatusChangeEventArgs());
                 if (seen.Value.Present)
                 {
-                    CardRemoved?.Invoke(this, new CardStatusEventArgs(readerName, SCRState.Empty));
+                    CardRemoved?.Invoke(this, new CardStatusEventArgs(SCRState.Empty));
                 }
                 if (now.Present)
                 {
-                    CardInserted?.Invoke(this, new CardStatusEventArgs(readerName, SCRState.Present));
+                    CardInserted?.Invoke(this, new CardStatusEventArgs(SCRState.Present));
                 }
             }
             seen = now;

@@ -7,7 +7,6 @@ public static class SCardHelper
     {
         return error switch
         {
-            SCardError.Success => "No error.",
             SCardError.InvalidHandle => "The context is not established.",
             SCardError.UnknownReader => "The reader is not known.",
             SCardError.ReaderUnavailable => "The reader is no longer available.",
