@@ -80,8 +80,8 @@ public class TagPcsc : Tag
             
             // The size check counts the TLV header and terminator added afterwards: 3 or 5 more
             // bytes.
-            var ndefLength = value.ToByteArray().Length;
-            if (tagType.UserDataSize < ndefLength + (ndefLength > TlvShortBoundary ? TlvLongLength : TlvShortLength) + 1)
+            var ndefBytes = value.ToByteArray();
+            if (tagType.UserDataSize < ndefBytes.Length + CreateTlvHeader(ndefBytes).Length + 1)
                 throw new ArgumentOutOfRangeException(value.ToByteArray().Length + " is too big for Tagtype " +
                                                       TagType.ChipName + " with " + TagType.UserDataSize + " Bytes userspace!");
 
