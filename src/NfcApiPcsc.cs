@@ -102,8 +102,8 @@ namespace ALTANIX
         /// <inheritdoc />
         public void Dispose()
         {
-            // Monitors started by StartMonitoring are not cancelled here; StopMonitoring has to be
-            // called first to end them.
+            // Monitors started by StartMonitoring are stopped before the context is released.
+            StopMonitoring();
             _pcscUtil.Dispose();
         }
 
@@ -196,6 +196,7 @@ namespace ALTANIX
                 // All monitors are cancelled before both lists are replaced, so no monitor is left
                 // running without a reference to it.
                 monitor.Cancel();
+                monitor.Dispose();
             }
             _activeMonitors = [];
             _activeDevices = [];
@@ -256,9 +257,7 @@ namespace ALTANIX
             {
                 if (ApiMode.Callback.Equals(_apiMode))
                 {
-                    // The null-forgiving call throws if no OnTagRead handler is attached in
-                    // callback mode, and _presentTag is then not updated.
-                    OnTagRead!.Invoke(this, new NfcApiEventArgs(device, tag));
+                    OnTagRead?.Invoke(this, new NfcApiEventArgs(device, tag));
                 }
 
                 // Outside callback mode no event is raised; the tag is only kept here for
@@ -276,13 +275,11 @@ namespace ALTANIX
         {
             Log.Info("NFC Tag removed from device {0}", device.ReaderName);
 
-            // The catch covers OnTagRemoved being invoked with no handler attached; in that case
-            // _presentTag is left set.
             try
             {
                 if (ApiMode.Callback.Equals(_apiMode))
                 {
-                    OnTagRemoved!.Invoke(this, new NfcApiEventArgs(device, null));
+                    OnTagRemoved?.Invoke(this, new NfcApiEventArgs(device, null));
                 }
 
                 _presentTag = null;

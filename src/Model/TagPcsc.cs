@@ -38,9 +38,11 @@ public class TagPcsc : Tag
         set
         {
             tagType = value;
-            // Init only fills in the payload and capability container while the payload is still
-            // null, so changing the type on a loaded tag keeps its old payload.
+            // Init only fills in the payload while it is still null, so changing the type on a
+            // loaded tag keeps its old payload; the capability container follows the new type.
             Init();
+            if (tagType != null)
+                CreateCapabilityContainer();
         }
     }
 
@@ -49,12 +51,11 @@ public class TagPcsc : Tag
         get => base.Payload;
         set
         {
-            // Only parses when no message is held, so a payload that NdefMessage has just built is
-            // not parsed back into it.
+            // A new payload replaces any held message with the one parsed from it; NdefMessage
+            // stores the payload it builds directly, so that is not parsed back.
             payload = value;
-            // Avoid overwriting loaded NdefMessages
-            if (_ndefMessage == null)
-                ParseBytePayloadToNdefMessage();
+            _ndefMessage = null;
+            ParseBytePayloadToNdefMessage();
         }
     }
 
@@ -143,7 +144,7 @@ public class TagPcsc : Tag
         Buffer.BlockCopy(ndefByte, 0, notTerminated, header.Length, ndefByte.Length);
         notTerminated[notTerminated.Length - 1] = TlvTerminatorByte;
 
-        NdefDataPayload = notTerminated;
+        payload = notTerminated;
     }
 
     /// <summary>
@@ -206,12 +207,12 @@ public class TagPcsc : Tag
                             anyError = true;
                             continue;
                         }
+                        anyError = false;
                         break;
                     }
                 }
                 
-                // Throws after any failed candidate even when a later candidate parsed, so the
-                // message may already be set when the exception is thrown.
+                // Throws only when no candidate parsed after a failed one.
                 if(anyError)
                     throw new MalformedDataException("One or more NDEF datasets indicated by TLV header could not be parsed. Please check the payload.");
                 

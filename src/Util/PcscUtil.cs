@@ -147,7 +147,7 @@ namespace ALTANIX.Util
         internal IsoReader GetIsoReader(string readerName)
         {
             // Each call opens a new shared connection that accepts any protocol, so other
-            // applications can use the reader at the same time.
+            // applications can use the reader at the same time; the caller disposes it.
             return new IsoReader(_context!, readerName, SCardShareMode.Shared, SCardProtocol.Any, false);
         }
 
@@ -245,9 +245,12 @@ namespace ALTANIX.Util
                                 dataBlock[j] = response.GetData()[j];
                             }
                         }
+                        else
+                        {
+                            return false;
+                        }
 
-                        // Data is copied whatever the status word, and an empty response leaves
-                        // its part of the buffer unchanged while the method still returns true.
+                        // An error status word or an empty response fails the whole read.
                         for (var j = 0; j < lastReadLength && i * lastReadLength + j < readLengthBytes; j++)
                         {
                             data[i * lastReadLength + j] = response.GetData()[j];
@@ -256,6 +259,7 @@ namespace ALTANIX.Util
                     else
                     {
                         Log.Trace("Response was empty.");
+                        return false;
                     }
                 }
                 return true;
@@ -398,8 +402,9 @@ namespace ALTANIX.Util
                         if (!response.HasData)
                         {
                             // In strict mode a response without data counts as success only when
-                            // SW1 is 0x90 or SW2 is 0x0B; anything else is tried again.
-                            if (!StrictMode || (response.SW1 != ApduSw1Ok90 && response.SW2 != 0x0B))
+                            // SW1 is 0x90 or SW2 is 0x0B, anything else is tried again; without
+                            // strict mode it always counts as success.
+                            if (StrictMode && (response.SW1 != ApduSw1Ok90 && response.SW2 != 0x0B))
                             {
                                 continue;
                             }
@@ -407,15 +412,15 @@ namespace ALTANIX.Util
                             return true;
                         }
 
-                        // Data in a 90 00 response is copied back into the caller's buffer but
-                        // does not end the loop, so that path still ends in false after three
-                        // tries.
+                        // Data in a 90 00 response is copied back into the caller's buffer and
+                        // counts as success.
                         if (response.SW1 == ApduSw1Ok90 && response.SW2 == 0x00)
                         {
                             for (var j = 0; j < response.GetData().Length; j++)
                             {
                                 data[j] = response.GetData()[j];
                             }
+                            return true;
                         }
                     }
                 }
@@ -441,7 +446,7 @@ namespace ALTANIX.Util
             Log.Debug("Reading new tag");
 
             TagPcsc result = new();
-            IsoReader reader = GetIsoReader(device.ReaderName);
+            using IsoReader reader = GetIsoReader(device.ReaderName);
 
             // In fuzzing mode an empty TagPcsc is returned before any authentication or reading
             // takes place.
@@ -539,7 +544,7 @@ namespace ALTANIX.Util
         /// <param name="authWrite">Flag set to require authentication.</param>
         internal void WriteTag(NfcDevice device, TagPcsc tag, bool writeLockTag = false, bool overrideTag = true, bool writePayload = true, bool writeCC = false, bool writeConfiguration = false, bool authWrite = false)
         {
-            IsoReader reader = GetIsoReader(device.ReaderName);
+            using IsoReader reader = GetIsoReader(device.ReaderName);
             if (writeCC)
             {
                 // Indexes are in bytes and offsets are in 4-byte pages; the capability container

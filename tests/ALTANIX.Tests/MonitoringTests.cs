@@ -58,14 +58,11 @@ public class MonitoringTests : StandIn
     {
         VirtualReaders.LayTag(Reader, BlankTag(TagType.NTag213));
         using var api = new NfcApiPcsc(new ReaderConfig { ReadUid = true, ReadMode = ReadMode.UidOnly });
-        var read = new ManualResetEventSlim();
         var removed = new ManualResetEventSlim();
-        api.OnTagRead += (_, _) => read.Set();
         api.OnTagRemoved += (_, _) => removed.Set();
 
         api.StartMonitoring(api.GetReaders());
-        Assert.True(read.Wait(Timeout));
-        Assert.True(api.IsTagPresent());
+        Assert.True(SpinWait.SpinUntil(api.IsTagPresent, Timeout));
         VirtualReaders.TakeTag(Reader);
         Assert.True(removed.Wait(Timeout));
         api.StopMonitoring();

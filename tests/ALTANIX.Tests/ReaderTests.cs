@@ -1,4 +1,6 @@
 using PCSC;
+using TALNOLIO_SDK_Common.Model;
+using TALNOLIO_SDK_Common.Types;
 
 namespace ALTANIX.Tests;
 
@@ -34,10 +36,15 @@ public class ReaderTests : StandIn
     }
 
     [Fact]
-    public void Dispose_ReleasesContext()
+    public void Dispose_ReleasesContextAndStopsMonitoring()
     {
-        var api = new NfcApiPcsc();
+        var api = new NfcApiPcsc(new ReaderConfig { ReadMode = ReadMode.UidOnly });
+        var reads = new SemaphoreSlim(0);
+        api.OnTagRead += (_, _) => reads.Release();
+        api.StartMonitoring(api.GetReaders());
 
         Assert.Null(Record.Exception(api.Dispose));
+        VirtualReaders.LayTag(Reader, BlankTag(TagType.NTag213));
+        Assert.False(reads.Wait(TimeSpan.FromSeconds(1)));
     }
 }

@@ -20,7 +20,9 @@ public class TagPcscTests
         NdefMessage message = MessageOfLength(ndefLength);
 
         var tag = new TagPcsc { TagType = TagType.NTag215, NdefMessage = message };
-        var parsed = new TagPcsc { TagType = TagType.NTag215, NdefDataPayload = [.. tag.Payload, 0x00, 0x00] };
+        // A lock control TLV holding a stray 03 comes first, and the payload replaces an older message.
+        var parsed = new TagPcsc { TagType = TagType.NTag215, NdefMessage = MessageOfLength(10) };
+        parsed.NdefDataPayload = [0x01, 0x03, 0xA0, 0x0C, 0x34, .. tag.Payload, 0x00, 0x00];
 
         byte[] ndef = message.ToByteArray();
         Assert.Equal(ndefLength, ndef.Length);

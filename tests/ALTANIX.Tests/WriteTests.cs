@@ -14,13 +14,13 @@ public class WriteTests : StandIn
     [Fact]
     public void WriteTag_WritesMessageCapabilityContainerConfigurationAndLock()
     {
-        byte[] memory = BlankTag(TagType.NTag213);
+        byte[] memory = BlankTag(TagType.NTag215);
         Array.Clear(memory, 12, 4);
         VirtualReaders.LayTag(Reader, memory);
         using var api = new NfcApiPcsc();
         var configuration = new NtagConfig { accessConfigurationByte = new NtagConfig.AccessConfigurationByte() };
         configuration.accessConfigurationByte.SetAuthLim(3);
-        var tag = new TagPcsc { NdefMessage = Message("written"u8.ToArray()), NfcConfiguration = configuration };
+        var tag = new TagPcsc { TagType = TagType.NTag215, NdefMessage = Message("written"u8.ToArray()), NfcConfiguration = configuration };
 
         Assert.True(api.WriteTag(api.GetReaders().Single(), tag, writeLockTag: true, writeCC: true, writeConfiguration: true));
 
@@ -28,7 +28,7 @@ public class WriteTests : StandIn
         Assert.True(tag.IsLocked);
         Assert.Equal("written"u8.ToArray(), back.NdefMessage.Single().Payload);
         Assert.Equal(tag.Payload, back.Payload[..tag.Payload.Length]);
-        Assert.Equal([0xE1, 0x10, 0x12, 0x00], back.RawTagData[12..16]);
+        Assert.Equal([0xE1, 0x10, 0x3E, 0x00], back.RawTagData[12..16]);
         Assert.Equal([0xFF, 0xFF], back.RawTagData[10..12]);
         Assert.Equal(3, back.NfcConfiguration.accessConfigurationByte.GetAuthLim());
     }
@@ -52,7 +52,7 @@ public class WriteTests : StandIn
         Assert.Equal(1, writeErrors);
         Assert.True(api.WriteTag(device, tag, authWrite: true));
 
-        Assert.Null(Read(new ReaderConfig { ReadMode = ReadMode.PayloadOnly }, memory)!.NdefMessage);
+        Assert.Null(Read(new ReaderConfig { ReadMode = ReadMode.PayloadOnly }, memory));
         var back = Read(new ReaderConfig { ReadMode = ReadMode.PayloadOnly, AuthAccess = true, AuthPw = Password }, memory)!;
         Assert.Equal("secret"u8.ToArray(), back.NdefMessage.Single().Payload);
     }

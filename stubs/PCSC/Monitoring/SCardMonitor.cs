@@ -30,7 +30,7 @@ public delegate void StatusChangeEvent(object sender, StatusChangeEventArgs e);
 
 public delegate void MonitorExceptionEvent(object sender, PCSCException exception);
 
-public class SCardMonitor
+public class SCardMonitor : IDisposable
 {
     private Thread? _thread;
 
@@ -67,6 +67,11 @@ public class SCardMonitor
         {
             _thread.Join();
         }
+    }
+
+    public void Dispose()
+    {
+        Cancel();
     }
 
     private void Watch(string readerName)
