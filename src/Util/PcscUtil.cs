@@ -250,7 +250,8 @@ namespace ALTANIX.Util
                             return false;
                         }
 
-                        // An error status word or an empty response fails the whole read.
+                        // Only data under an accepted status word reaches the buffer; an error
+                        // status word or an empty response fails the whole read.
                         for (var j = 0; j < lastReadLength && i * lastReadLength + j < readLengthBytes; j++)
                         {
                             data[i * lastReadLength + j] = response.GetData()[j];
