@@ -437,7 +437,7 @@ public class NtagConfig
 
         // The array built from an int holds 32 bits, so both length checks below always pass; only
         // bits 0 to 2 are copied.
-        var numericValue = new BitArray(new[] { (int)maxAuthenticationFailures });
+        var numericValue = new BitArray(new[] { maxAuthenticationFailures });
 
         _accessConfig[0] = numericValue[0];
 

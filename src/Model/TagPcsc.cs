@@ -4,8 +4,6 @@ using TALNOLIO_SDK_Common.Exceptions;
 using TALNOLIO_SDK_Common.Model;
 using TALNOLIO_SDK_Common.Types;
 
-using ALTANIX.Model;
-
 namespace ALTANIX.Model;
 
 /// <summary>
@@ -228,15 +226,13 @@ public class TagPcsc : Tag
         // so sizes of 2048 and above wrap around.
         var maxNdef = (byte)(TagType.NdefDataSize / 8);
 
-        byte[] capabilityContainer =
+        CapabilityContainer =
         [
             0xE1, // Magic Number fix
             0x10, // Version of mapping
             maxNdef, // Tag size size / 8
             0x00 // Read/Write state: normal(0x00)
         ];
-        
-        CapabilityContainer = capabilityContainer;
     }
 
     private byte[] CreateTlvHeader(byte[] ndefMessage)

@@ -159,18 +159,17 @@ namespace ALTANIX.Util
         /// <returns></returns>
         internal TagType? GetTagType(IsoReader reader, NfcDevice nfcDevice)
         {
-            TagType? result = null;
             // Four bytes from page 3 hold the capability container; byte 2 is the size value used
             // to pick the chip type.
             var capabilityContainerBytes = new byte[4];
             _ = ReadCardData(reader, nfcDevice, capabilityContainerBytes, 3, capabilityContainerBytes.Length);
-            return (byte)capabilityContainerBytes[2] switch
+            return capabilityContainerBytes[2] switch
             {
-                (byte)0x12 => TagType.NTag213,
-                (byte)0x3E or (byte)0x3F => TagType.NTag215,
-                (byte)0x6D or (byte)0x6F => TagType.NTag216,
-                (byte)0x06 => TagType.Ultralight,
-                _ => capabilityContainerBytes[0] == 0 ? TagType.NTag213 : result,
+                0x12 => TagType.NTag213,
+                0x3E or 0x3F => TagType.NTag215,
+                0x6D or 0x6F => TagType.NTag216,
+                0x06 => TagType.Ultralight,
+                _ => capabilityContainerBytes[0] == 0 ? TagType.NTag213 : null,
             };
         }
 
@@ -463,10 +462,8 @@ namespace ALTANIX.Util
 
             if (_config.ReadUid)
             {
-                var uid = ReadFullUid(reader);
-                result.Uid = uid;
-                UidType uidType = NdefUtil.GetUidType(result.Uid);
-                result.UidType = uidType;
+                result.Uid = ReadFullUid(reader);
+                result.UidType = NdefUtil.GetUidType(result.Uid);
             }
 
             if (_config.ReadMode != ReadMode.UidOnly)
