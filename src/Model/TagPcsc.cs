@@ -178,7 +178,7 @@ public class TagPcsc : Tag
                 
                     // When the candidate is the last byte, ndefOffset keeps the value from the
                     // previous candidate, or 0 if there is none.
-                    if (payload[tlvs[i]] == 3 && payload.Length > left)
+                    if (payload[tlvs[i]] == TlvHeaderByte && payload.Length > left)
                     {
                         if (payload[left] == TlvLongMarker)
                             ndefOffset = tlvs[i] + TlvLongLength; // skip 4 bytes
@@ -242,7 +242,7 @@ public class TagPcsc : Tag
         // (0x03, 0xFF, 16-bit length high byte first).
         if (ndefMessage.Length > TlvShortBoundary) // Ndef fits in one TLV block only if <= 0xFE
         {
-            tlvHeader = new byte[4];
+            tlvHeader = new byte[TlvLongLength];
             tlvHeader[1] = TlvLongMarker;
 
             // get bytes from length of Ndef
@@ -255,7 +255,7 @@ public class TagPcsc : Tag
         }
         else
         {
-            tlvHeader = new byte[2];
+            tlvHeader = new byte[TlvShortLength];
             tlvHeader[1] = (byte)ndefMessage.Length;
         }
 
