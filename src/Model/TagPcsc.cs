@@ -81,7 +81,7 @@ public class TagPcsc : Tag
             // bytes.
             var ndefBytes = value.ToByteArray();
             if (tagType.UserDataSize < ndefBytes.Length + CreateTlvHeader(ndefBytes).Length + 1)
-                throw new ArgumentOutOfRangeException(value.ToByteArray().Length + " is too big for Tagtype " +
+                throw new ArgumentOutOfRangeException(ndefBytes.Length + " is too big for Tagtype " +
                                                       TagType.ChipName + " with " + TagType.UserDataSize + " Bytes userspace!");
 
             _ndefMessage = value;
@@ -136,13 +136,13 @@ public class TagPcsc : Tag
 
         // For a 20-byte message: 2 header bytes plus 1 terminator gives a 23-byte payload.
         var tlvLen = header.Length + 1; // + 1 due to 0xFE terminator byte at end of ndef message
-        byte[] notTerminated = new byte[ndefByte.Length + tlvLen];
+        byte[] tlvBlock = new byte[ndefByte.Length + tlvLen];
 
-        Buffer.BlockCopy(header, 0, notTerminated, 0, header.Length);
-        Buffer.BlockCopy(ndefByte, 0, notTerminated, header.Length, ndefByte.Length);
-        notTerminated[notTerminated.Length - 1] = TlvTerminatorByte;
+        Buffer.BlockCopy(header, 0, tlvBlock, 0, header.Length);
+        Buffer.BlockCopy(ndefByte, 0, tlvBlock, header.Length, ndefByte.Length);
+        tlvBlock[tlvBlock.Length - 1] = TlvTerminatorByte;
 
-        payload = notTerminated;
+        payload = tlvBlock;
     }
 
     /// <summary>
@@ -174,13 +174,13 @@ public class TagPcsc : Tag
                 {
                     // calc ndef offset
                     // Verify that 0x03 is not marking end of tag:
-                    var left = tlvs[i] + 1; // add 1 because 0x03 must be followed by either 01 or FF to comply NDEF
+                    var lengthIndex = tlvs[i] + 1; // add 1 because 0x03 must be followed by either 01 or FF to comply NDEF
                 
                     // When the candidate is the last byte, ndefOffset keeps the value from the
                     // previous candidate, or 0 if there is none.
-                    if (payload[tlvs[i]] == TlvHeaderByte && payload.Length > left)
+                    if (payload[tlvs[i]] == TlvHeaderByte && payload.Length > lengthIndex)
                     {
-                        if (payload[left] == TlvLongMarker)
+                        if (payload[lengthIndex] == TlvLongMarker)
                             ndefOffset = tlvs[i] + TlvLongLength; // skip 4 bytes
                         else
                             ndefOffset = tlvs[i] + TlvShortLength; // skip 2 bytes

@@ -508,9 +508,9 @@ namespace ALTANIX.Util
                             // The config area is only taken in Full mode, where the whole tag has
                             // been read and ConfigDataStartIndex falls inside the buffer.
                             Array.Copy(tagBytes, result.TagType.ConfigDataStartIndex, configBytes, 0, 0x10);
-                            NtagConfig config1 = new();
-                            config1.FromByte(configBytes);
-                            result.NfcConfiguration = config1;
+                            NtagConfig tagConfig = new();
+                            tagConfig.FromByte(configBytes);
+                            result.NfcConfiguration = tagConfig;
                             result.RawTagData = tagBytes;
                         }
                     }
